@@ -514,6 +514,21 @@ namespace RALMEDEX.DASLib.Communication
 			this.Dispose(true);
 			System.GC.SuppressFinalize(this);
 		}
+		/// <summary>
+		/// Runs once; when disposing, it releases SyncEvent.
+		/// </summary>
+		protected virtual void Dispose(bool disposing)
+		{
+			if (disposed)
+			{
+				return;
+			}
+			disposed = true;
+			if (disposing)
+			{
+				SyncEvent.Close();
+			}
+		}
 		#endregion
 
 		#region Connect
