@@ -495,6 +495,7 @@ namespace RALMEDEX.DASLib.Communication
 
 		public void Close(int Timeout)
 		{
+			sock.Close(Timeout);
 		}
 
 		private void sock_OnDisconnected(object sender, EventArgs e)
@@ -515,7 +516,7 @@ namespace RALMEDEX.DASLib.Communication
 			System.GC.SuppressFinalize(this);
 		}
 		/// <summary>
-		/// Runs once; when disposing, it releases SyncEvent.
+		/// Runs once; when disposing, it closes the connection and releases SyncEvent.
 		/// </summary>
 		protected virtual void Dispose(bool disposing)
 		{
@@ -526,6 +527,7 @@ namespace RALMEDEX.DASLib.Communication
 			disposed = true;
 			if (disposing)
 			{
+				Close(Timeout.Infinite);
 				SyncEvent.Close();
 			}
 		}
@@ -718,9 +720,22 @@ namespace RALMEDEX.DASLib.Communication
 		#endregion
 
 		#region SyncExecute
+		/// <summary>
+		/// Sends the command and blocks until the first report or until cbTimeout ms have passed.
+		/// Returns the reply's bytes, or null when no reply came.
+		/// </summary>
 		public byte[] SyncExecute(byte[] byteData, int cbTimeout)
 		{
-			throw new NotImplementedException("Communication: this one is not done yet");
+			byte[] reply = null;
+			SyncEvent.Reset();
+			Execute(byteData, report =>
+			{
+				reply = report.Data;
+				SyncEvent.Set();
+				return false;
+			}, null, cbTimeout);
+			SyncEvent.WaitOne(cbTimeout);
+			return reply;
 		}
 		#endregion
 

@@ -68,5 +68,10 @@ namespace RALMEDEX.DASLib.Connection
         /// Ends the receive and returns the number of bytes received, 0 when the link was closed.
         /// </summary>
         int EndReceive(IAsyncResult asyncResult);
+
+        /// <summary>
+        /// Closes the link, waiting up to timeout ms to send what is still queued.
+        /// </summary>
+        void Close(int timeout);
     }
 }

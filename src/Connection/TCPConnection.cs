@@ -111,5 +111,16 @@ namespace RALMEDEX.DASLib.Connection
             }
             return n;
         }
+
+        /// <summary>
+        /// Closes the socket, waiting up to timeout ms to send what is still queued.
+        /// </summary>
+        public void Close(int timeout)
+        {
+            if (socket != null)
+            {
+                socket.Close(timeout);
+            }
+        }
     }
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Connection;
 using Xunit;
@@ -159,6 +160,26 @@ namespace RALMEDEX.DASLib.Tests
             Execute("STATUS", ReplyTimeout);
             RecorderSends(RecorderReceives());
             Assert.Equal("STATUS", Text(Next()));
+        }
+
+        [Fact]
+        public void SyncExecute_ReturnsReplyOrNullWhenRecorderIsSilent()
+        {
+            Connect();
+            Task.Run(() => RecorderSends(RecorderReceives()));
+            Assert.Equal("HELLO", Encoding.ASCII.GetString(comm.SyncExecute(Encoding.ASCII.GetBytes("HELLO"), ReplyTimeout)));
+            Assert.Null(comm.SyncExecute(Encoding.ASCII.GetBytes("STATUS"), NoReplyTimeout));
+        }
+
+        [Fact]
+        public void Close_EndsConnectionAndPendingCommand()
+        {
+            Connect();
+            Execute("STATUS", ReplyTimeout);
+            RecorderReceives();
+            comm.Close(0);
+            Assert.False(comm.Connected);
+            Assert.Equal(CommunicationResult.ReceiveFailed, Next().Result);
         }
 
         [Fact]
