@@ -327,6 +327,7 @@ namespace RALMEDEX.DASLib.Communication
 			public QTest(long _elap, string _action, int _id, int _tId) {elap = _elap; action = _action; id = _id; tID = _tId; }
 		}
 		private readonly LinkedList<QTest> tracer = new LinkedList<QTest>();
+		private const int TraceCapacity = 1000;     // only the newest entries are kept
 		private readonly Stopwatch traceWatch = Stopwatch.StartNew();
 		private readonly object traceLock = new object();
 
@@ -336,6 +337,10 @@ namespace RALMEDEX.DASLib.Communication
 			{
 				var tm_in = new QTest(traceWatch.ElapsedTicks, action, Thread.CurrentThread.ManagedThreadId, System.AppDomain.GetCurrentThreadId());
 				tracer.AddLast(tm_in);
+				if (tracer.Count > TraceCapacity)
+				{
+					tracer.RemoveFirst();
+				}
 			}
 		}
 		private void LogTrace(string loc)
@@ -721,8 +726,8 @@ namespace RALMEDEX.DASLib.Communication
 
 		#region SyncExecute
 		/// <summary>
-		/// Sends the command and blocks until the first report or until cbTimeout ms have passed.
-		/// Returns the reply's bytes, or null when no reply came.
+		/// Sends the command and blocks until its first report, which the command's own timeouts
+		/// bound. Returns the reply's bytes, or null when no reply came.
 		/// </summary>
 		public byte[] SyncExecute(byte[] byteData, int cbTimeout)
 		{
@@ -734,7 +739,7 @@ namespace RALMEDEX.DASLib.Communication
 				SyncEvent.Set();
 				return false;
 			}, null, cbTimeout);
-			SyncEvent.WaitOne(cbTimeout);
+			SyncEvent.WaitOne();
 			return reply;
 		}
 		#endregion
@@ -934,7 +939,6 @@ namespace RALMEDEX.DASLib.Communication
 			c[c.Length - 1] = '\n';
 			return new string(c);
 		}
-		private int beforeID;
 		bool ReceiveCallbackRunning = false;
 		private void SRRecvCallback(object _action)
 		{
@@ -947,16 +951,14 @@ namespace RALMEDEX.DASLib.Communication
 				{
 					try
 					{
-						beforeID = Thread.CurrentThread.ManagedThreadId;
+						int beforeID = Thread.CurrentThread.ManagedThreadId;
 						// Waits for received data for up to the command's timeout, but stops early
 						// by throwing ConditionMetException once a cancel is requested, the socket
 						// drops, or the receive loop has ended. A true result means data arrived;
 						// false means the timeout passed.
 						timed_out = WaitWithCondition.Wait(SockDataBuffer.QueueWaitHandle, action.UserTimeout, () => IsCanceled() || !sock.Connected || !ReceiveCallbackRunning);
-						// The worker compares its own thread id with the id stored in the shared
-						// beforeID field. Another SRRecvCallback that starts on a different thread
-						// overwrites that field, and this worker then returns without reporting
-						// anything.
+						// The worker compares its thread id before and after the wait; each worker
+						// keeps its own beforeID, so workers running at once don't disturb each other.
 						if (Thread.CurrentThread.ManagedThreadId != beforeID)
 						{
 							APILogger.LogString("Communication.SRRecvCallback: Before and after ID doesn't match, exiting");
@@ -1205,7 +1207,10 @@ namespace RALMEDEX.DASLib.Communication
 					CommunicationReport report = new CommunicationReport(UserCallbackObject, GetTimeoutResult());
 					// The user callback runs while TimerLock is held, so a KillTimer on another
 					// thread waits until the callback returns.
-					UserCallback(report);
+					if (UserCallback != null)
+					{
+						UserCallback(report);
+					}
 				}
 			}
 

@@ -21,18 +21,18 @@ namespace RALMEDEX.DASLib.Utility
         /// <summary>
         /// True when the handle is signaled within timeoutMs, false when the timeout passes.
         /// Throws ConditionMetException as soon as the condition holds, checked every few ms; a
-        /// handle that is already signaled wins.
+        /// handle that is already signaled wins. A timeoutMs of Timeout.Infinite never times out.
         /// </summary>
         public static bool Wait(WaitHandle handle, int timeoutMs, Func<bool> condition)
         {
             Stopwatch watch = Stopwatch.StartNew();
-            while (!handle.WaitOne(Math.Max(0, Math.Min(CheckIntervalMs, timeoutMs - (int)watch.ElapsedMilliseconds))))
+            while (!handle.WaitOne(timeoutMs == Timeout.Infinite ? CheckIntervalMs : Math.Max(0, Math.Min(CheckIntervalMs, timeoutMs - (int)watch.ElapsedMilliseconds))))
             {
                 if (condition())
                 {
                     throw new ConditionMetException();
                 }
-                if (watch.ElapsedMilliseconds >= timeoutMs)
+                if (timeoutMs != Timeout.Infinite && watch.ElapsedMilliseconds >= timeoutMs)
                 {
                     return false;
                 }

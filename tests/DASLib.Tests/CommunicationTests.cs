@@ -110,11 +110,23 @@ namespace RALMEDEX.DASLib.Tests
         }
 
         [Fact]
-        public void Execute_ReportsReceiveTimeoutWhenRecorderIsSilent()
+        public void Execute_ReportsReceiveTimeoutToEachCommandWhenRecorderIsSilent()
         {
+            // Spare pool threads, so that the two receive workers wait at the same time.
+            ThreadPool.SetMinThreads(16, 16);
             Connect();
             Execute("STATUS", NoReplyTimeout);
+            Execute("STATUS", NoReplyTimeout);
             Assert.Equal(CommunicationResult.ReceiveTimeout, Next().Result);
+            Assert.Equal(CommunicationResult.ReceiveTimeout, Next().Result);
+        }
+
+        [Fact]
+        public void Execute_WithoutCallbackOutlivesItsSendTimeout()
+        {
+            Connect();
+            comm.Execute(new byte[1 << 27], null, null, NoReplyTimeout);
+            Thread.Sleep(NoReplyTimeout * 3);
         }
 
         [Fact]
@@ -162,12 +174,13 @@ namespace RALMEDEX.DASLib.Tests
         }
 
         [Fact]
-        public void SyncExecute_ReturnsReplyOrNullWhenRecorderIsSilent()
+        public void SyncExecute_ReturnsNullWhenRecorderIsSilentThenTheNextReply()
         {
             Connect();
+            Assert.Null(comm.SyncExecute(Encoding.ASCII.GetBytes("STATUS"), NoReplyTimeout));
+            Assert.Equal("STATUS", RecorderReceives());
             Task.Run(() => RecorderSends(RecorderReceives()));
             Assert.Equal("HELLO", Encoding.ASCII.GetString(comm.SyncExecute(Encoding.ASCII.GetBytes("HELLO"), ReplyTimeout)));
-            Assert.Null(comm.SyncExecute(Encoding.ASCII.GetBytes("STATUS"), NoReplyTimeout));
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace RALMEDEX.DASLib.Tests
             ManualResetEvent handle = new ManualResetEvent(false);
             Assert.False(WaitWithCondition.Wait(handle, 50, () => false));
             Stopwatch watch = Stopwatch.StartNew();
-            Assert.Throws<WaitWithCondition.ConditionMetException>(() => WaitWithCondition.Wait(handle, 60000, () => watch.ElapsedMilliseconds > 30));
+            Assert.Throws<WaitWithCondition.ConditionMetException>(() => WaitWithCondition.Wait(handle, Timeout.Infinite, () => watch.ElapsedMilliseconds > 30));
             Assert.True(watch.ElapsedMilliseconds < 30000);
             handle.Set();
             Assert.True(WaitWithCondition.Wait(handle, 50, () => true));
