@@ -623,16 +623,16 @@ namespace RALMEDEX.DASLib.Communication
 				throw new System.Exception("Communication.Disconnect: Socket not initialized or already disconnected");
 			}
 
-			DisconnectActionData diconActData = new DisconnectActionData(Callback, CallbackObject, CallbackTimeout);
+			DisconnectActionData disconActData = new DisconnectActionData(Callback, CallbackObject, CallbackTimeout);
 
 			try
 			{
-				diconActData.StartTimer();
-				sock.BeginDisconnect(reuseSocket, this.DisconnectCallback, diconActData);
+				disconActData.StartTimer();
+				sock.BeginDisconnect(reuseSocket, this.DisconnectCallback, disconActData);
             }
 			catch
 			{
-				diconActData.Dispose();
+				disconActData.Dispose();
 				throw;
 			}
 		}
@@ -945,7 +945,7 @@ namespace RALMEDEX.DASLib.Communication
 			try
 			{
 				ExecuteActionData action = _action as ExecuteActionData;
-				bool timed_out;
+				bool dataArrived;
 				byte[] data;
 				do
 				{
@@ -956,7 +956,7 @@ namespace RALMEDEX.DASLib.Communication
 						// by throwing ConditionMetException once a cancel is requested, the socket
 						// drops, or the receive loop has ended. A true result means data arrived;
 						// false means the timeout passed.
-						timed_out = WaitWithCondition.Wait(SockDataBuffer.QueueWaitHandle, action.UserTimeout, () => IsCanceled() || !sock.Connected || !ReceiveCallbackRunning);
+						dataArrived = WaitWithCondition.Wait(SockDataBuffer.QueueWaitHandle, action.UserTimeout, () => IsCanceled() || !sock.Connected || !ReceiveCallbackRunning);
 						// The worker compares its thread id before and after the wait; each worker
 						// keeps its own beforeID, so workers running at once don't disturb each other.
 						if (Thread.CurrentThread.ManagedThreadId != beforeID)
@@ -986,7 +986,7 @@ namespace RALMEDEX.DASLib.Communication
 					}
 					// The wait result is true when data arrived, so false here means the user
 					// timeout passed with nothing received.
-					if (!timed_out)
+					if (!dataArrived)
 					{
 						action.ReportReadTimeout();
 						return;
