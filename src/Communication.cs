@@ -318,15 +318,15 @@ namespace RALMEDEX.DASLib.Communication
 		// for tracing queue, removal and timeout messages to log file for tracking down Sections dropped while Previous is still being added
 		// (this is problem, resolved by removing UDT data element, now don't need a pipe quite so big.
 
-		class QTest
+		class TraceEntry
 		{
 			public long     elap ;
 			public string   action ;
 			public int      id ;
 			public int      tID ;
-			public QTest(long _elap, string _action, int _id, int _tId) {elap = _elap; action = _action; id = _id; tID = _tId; }
+			public TraceEntry(long _elap, string _action, int _id, int _tId) {elap = _elap; action = _action; id = _id; tID = _tId; }
 		}
-		private readonly LinkedList<QTest> tracer = new LinkedList<QTest>();
+		private readonly LinkedList<TraceEntry> tracer = new LinkedList<TraceEntry>();
 		private const int TraceCapacity = 1000;     // only the newest entries are kept
 		private readonly Stopwatch traceWatch = Stopwatch.StartNew();
 		private readonly object traceLock = new object();
@@ -335,8 +335,7 @@ namespace RALMEDEX.DASLib.Communication
 		{
 			lock (traceLock)
 			{
-				var tm_in = new QTest(traceWatch.ElapsedTicks, action, Thread.CurrentThread.ManagedThreadId, System.AppDomain.GetCurrentThreadId());
-				tracer.AddLast(tm_in);
+				tracer.AddLast(new TraceEntry(traceWatch.ElapsedTicks, action, Thread.CurrentThread.ManagedThreadId, System.AppDomain.GetCurrentThreadId()));
 				if (tracer.Count > TraceCapacity)
 				{
 					tracer.RemoveFirst();
@@ -353,9 +352,8 @@ namespace RALMEDEX.DASLib.Communication
 				{
 					// Converts stopwatch ticks to milliseconds with three decimals. Example: 2500
 					// ticks at 1,000,000 ticks per second gives 2.500.
-					var tmp2 = (decimal)item.elap / (decimal)Stopwatch.Frequency * 1000M;
-					string tmp3 = tmp2.ToString("#.000");
-					var line = string.Format("Thread: {0,2} {1,5} Elapsed: {2,8} Action: {3}", item.id, item.tID, tmp3, item.action);
+					var elapsedMs = (decimal)item.elap / Stopwatch.Frequency * 1000M;
+					var line = string.Format("Thread: {0,2} {1,5} Elapsed: {2,8} Action: {3}", item.id, item.tID, elapsedMs.ToString("#.000"), item.action);
 					s.AppendLine(line);
 				}
 				RALMEDEX.Utilities.Logging.APILogger.LogString(s.ToString());
