@@ -367,29 +367,29 @@ namespace RALMEDEX.DASLib.Communication
 
 		#region thread safe execute busy property
 
-		// object for locking the ebto property
-		readonly object _ExecuteBusyMTLock_ = new object();
-		bool _ExecuteIsBusy_;
+		// object for locking the ExecuteIsBusy property
+		readonly object executeIsBusyLock = new object();
+		bool executeIsBusy;
 		public bool ExecuteIsBusy
 		{
 			get
 			{
-				lock (_ExecuteBusyMTLock_)
+				lock (executeIsBusyLock)
 				{
-					return _ExecuteIsBusy_;
+					return executeIsBusy;
 				}
 			}
 			set
 			{
-				lock (this._ExecuteBusyMTLock_)
+				lock (this.executeIsBusyLock)
 				{
 					if (value)
 					{
-						this._ExecuteIsBusy_ = true;
+						this.executeIsBusy = true;
 					}
 					else
 					{
-						this._ExecuteIsBusy_ = false;
+						this.executeIsBusy = false;
 					}
 				}
 			}
@@ -432,7 +432,7 @@ namespace RALMEDEX.DASLib.Communication
             }
             if (!MinimumProtocols.ContainsKey(command))
             {
-                return 255;
+                return byte.MaxValue;
             }
             return MinimumProtocols[command];
         }
@@ -441,7 +441,7 @@ namespace RALMEDEX.DASLib.Communication
         #region Transport
         public IConnection Transport
         {
-            get { return (IConnection)this.sock; }
+            get { return this.sock; }
             set { throw new NotImplementedException("Can't replace socket"); }
         }
 
@@ -742,7 +742,7 @@ namespace RALMEDEX.DASLib.Communication
 		}
 		#endregion
 
-		#region PesudoExecute
+		#region PseudoExecute
 		public void PseudoExecute(byte[] byteData, CommunicationCallback cb, object cbObject, int cbTimeout)
 		{
 			if(IsCanceled())
@@ -1172,9 +1172,9 @@ namespace RALMEDEX.DASLib.Communication
 			{
 					TimerLock = new object();
 					TimerFired = false;
-					// This is a one-shot timer: a period of -1 means it fires once after
+					// This is a one-shot timer: a period of Timeout.Infinite means it fires once after
 					// UserTimeout ms.
-					CallbackTimer = new Timer(this.TimerCallback, this, this.UserTimeout, -1);
+					CallbackTimer = new Timer(this.TimerCallback, this, this.UserTimeout, Timeout.Infinite);
 			}
 
             /// <summary>
